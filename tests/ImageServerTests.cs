@@ -73,6 +73,28 @@ namespace MELMENEX.Tests
         }
 
         [Fact]
+        public void SetPlugInVersionStartsANewLogAndReadsTheMainGroupRange()
+        {
+            string log = Path.Combine(Path.GetDirectoryName(typeof(RCPImageCommunication).Assembly.Location), MELMENEX.pp.Utilities.Utilities.ProjectName + ".log");
+            MELMENEX.pp.Utilities.Utilities.WriteLine("line of an earlier session");
+            MELMENEX.rcp.Controls.GroupAddress.ETS4MainExtend = false;
+            Server().SetPlugInVersion("4.0.0.0;0/31");
+
+            Assert.True(MELMENEX.rcp.Controls.GroupAddress.ETS4MainExtend);
+            string text = File.ReadAllText(log);
+            Assert.DoesNotContain("line of an earlier session", text);
+            Assert.Contains("[RCPDeviceImage Version (4.0.0.0;0/31)]: 1.0.0", text);
+        }
+
+        [Fact]
+        public void RcpPathIsTheServersFolder()
+        {
+            string path;
+            Server().RcpPath(out path);
+            Assert.Equal(Path.GetDirectoryName(typeof(RCPImageCommunication).Assembly.Location) + Path.DirectorySeparatorChar, path);
+        }
+
+        [Fact]
         public void GroupTreeCollectsSubGroupsIntoMiddleAndMainGroups()
         {
             RCPImageCommunication communication = new RCPImageCommunication();

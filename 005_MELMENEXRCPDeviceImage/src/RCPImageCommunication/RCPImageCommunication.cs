@@ -318,7 +318,7 @@ namespace MELMENEX.RCPDeviceImage.RCPImageCommunication
             string executingAssembly = System.Reflection.Assembly.GetExecutingAssembly().Location;
             // The log sits next to the assembly and is deleted here, so it covers one session when
             // this is called first. A failed delete, e.g. with the file in use, is ignored.
-            string logFile = executingAssembly.Substring(0,executingAssembly.LastIndexOf("\\")) + "\\" + MELMENEX.pp.Utilities.Utilities.ProjectName + ".log";
+            string logFile = executingAssembly.Substring(0,executingAssembly.LastIndexOf(System.IO.Path.DirectorySeparatorChar)) + System.IO.Path.DirectorySeparatorChar + MELMENEX.pp.Utilities.Utilities.ProjectName + ".log";
 
             if (System.IO.File.Exists(logFile))
                 try
@@ -673,15 +673,15 @@ namespace MELMENEX.RCPDeviceImage.RCPImageCommunication
         }
 
         /// <summary>
-        /// Returns the assembly's directory with a trailing backslash. For example, ...\bin\app.exe
+        /// Returns the assembly's directory with a trailing separator. For example, ...\bin\app.exe
         /// gives ...\bin\.
         /// </summary>
         void IRCPImageCommunication.RcpPath(out string rcppath)
         {
             string rcpdevimg = System.Reflection.Assembly.GetExecutingAssembly().Location;
-            rcpdevimg = rcpdevimg.Substring(0,rcpdevimg.LastIndexOf("\\"));
+            rcpdevimg = rcpdevimg.Substring(0,rcpdevimg.LastIndexOf(System.IO.Path.DirectorySeparatorChar));
             rcppath = rcpdevimg;
-            rcppath = rcppath + "\\";
+            rcppath = rcppath + System.IO.Path.DirectorySeparatorChar;
         }
 
         #region FOR SAVING BLOB AND IMAGE STATIC CODE

@@ -10,6 +10,7 @@ using MELMENEX.pp.ProductData;
 using MELMENEX.rcp.PlugInCommunication.ETS;
 using MELMENEX.rcp.RCPData;
 using MELMENEX.RCPDeviceImage.RCPImageCommunication;
+using Microsoft.Win32;
 using Xunit;
 
 namespace MELMENEX.Tests
@@ -92,6 +93,27 @@ namespace MELMENEX.Tests
             string path;
             Server().RcpPath(out path);
             Assert.Equal(Path.GetDirectoryName(typeof(RCPImageCommunication).Assembly.Location) + Path.DirectorySeparatorChar, path);
+        }
+
+        [Fact]
+        public void COMRegisterWritesTheServersKeys()
+        {
+            string clsid = "SOFTWARE\\Classes\\CLSID\\{" + typeof(RCPImageCommunication).GUID.ToString() + "}";
+            Registry.LocalMachine.CreateSubKey(clsid + "\\InprocServer32").Close();
+            try
+            {
+                RCPImageCommunication.COMRegister(typeof(RCPImageCommunication));
+                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(clsid))
+                {
+                    Assert.Equal("{317e934e-19a0-4abe-b624-8c812e6b0cf4}", key.GetValue("AppID"));
+                    Assert.Equal(typeof(RCPImageCommunication).Assembly.Location, key.OpenSubKey("LocalServer32").GetValue(""));
+                    Assert.Equal(typeof(RCPImageCommunication).Assembly.CodeBase, key.OpenSubKey("InprocServer32").GetValue("CodeBase"));
+                }
+            }
+            finally
+            {
+                Registry.LocalMachine.DeleteSubKeyTree(clsid);
+            }
         }
 
         [Fact]

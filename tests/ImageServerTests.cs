@@ -20,14 +20,14 @@ namespace MELMENEX.Tests
         /// <summary>
         /// The server as COM hands it out: through its class factory, then back from the IDispatch pointer.
         /// </summary>
-        internal static IRCPImageCommunication Server()
+        static IRCPImageCommunication Server()
         {
             IClassFactory factory = new RCPImageCommunication();
             Guid iid = typeof(IRCPImageCommunication).GUID;
             return (IRCPImageCommunication)Marshal.GetObjectForIUnknown(factory.CreateInstance(IntPtr.Zero, ref iid));
         }
 
-        internal static byte[] Concat(params byte[][] parts)
+        static byte[] Concat(params byte[][] parts)
         {
             return parts.SelectMany(p => p).ToArray();
         }
@@ -37,7 +37,7 @@ namespace MELMENEX.Tests
             return Concat(new byte[] { (byte)text.Length }, Encoding.ASCII.GetBytes(text));
         }
 
-        internal static byte[] Record(byte index, uint baseAddr, byte[] data)
+        static byte[] Record(byte index, uint baseAddr, byte[] data)
         {
             return Concat(new byte[] { index }, BitConverter.GetBytes(baseAddr), BitConverter.GetBytes(data.Length), data);
         }
@@ -119,8 +119,8 @@ namespace MELMENEX.Tests
         [Fact]
         public void GroupTreeCollectsSubGroupsIntoMiddleAndMainGroups()
         {
-            RCPImageCommunication communication = new RCPImageCommunication();
-            IRCPImageCommunication server = communication;
+            IRCPImageCommunication server = Server();
+            RCPImageCommunication communication = (RCPImageCommunication)server;
             SetTwoSubGroups(server, new object[] { 11, 12 });
             server.SetMiddleGroup(1, 1, 2, "Floor", "", false);
             server.SetMainGroup(1, 3, "House", "", false);
@@ -204,8 +204,8 @@ namespace MELMENEX.Tests
         [Fact]
         public void RepeatedSubGroupIdsAndMissingBlobThrow()
         {
-            Assert.ThrowsAny<ArgumentException>(() => SetTwoSubGroups(Server(), new object[] { 11, 11 }));
-            Assert.ThrowsAny<ArgumentException>(() => SetTwoSubGroups(Server(), new[] { "AB", "ab" }));
+            Assert.Throws<ArgumentException>(() => SetTwoSubGroups(Server(), new object[] { 11, 11 }));
+            Assert.Throws<ArgumentException>(() => SetTwoSubGroups(Server(), new[] { "AB", "ab" }));
             string file;
             Assert.Throws<SqlNullValueException>(() => Server().UpdateBlob(out file));
         }

@@ -55,6 +55,8 @@ namespace MELMENEX.Tests
             ArrayList symbols = new ArrayList { symbol, new UserSymbol(2, null, null) };
             symbols.Sort();
             Assert.Equal(2, ((UserSymbol)symbols[0]).Index);
+            Assert.Equal(0, symbol.CompareTo(symbol));
+            Assert.Equal(1, symbols.BinarySearch(symbol));
 
             symbol.ReferenceCount = 3;
             symbol.ChangeMDS(9, new byte[] { 7 }, new byte[] { 8 });

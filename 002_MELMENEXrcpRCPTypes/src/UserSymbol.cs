@@ -54,8 +54,8 @@ namespace MELMENEX.rcp.RCPTypes
                     file.Close();
                 }
 
-                // Image.FromFile keeps the preview file locked while the image is alive.
-                previewImage = Image.FromFile(PreviewFileName(symbolDir));
+                // Read into memory, so the preview file is not locked while the image is alive.
+                previewImage = Image.FromStream(new MemoryStream(File.ReadAllBytes(PreviewFileName(symbolDir))));
             }
 
             referenceCount = 0;
@@ -165,15 +165,17 @@ namespace MELMENEX.rcp.RCPTypes
             // Throws if obj is not a UserSymbol; null also fails here on the Index access.
             UserSymbol symbol = (UserSymbol)obj;
 
-            // Equal indexes return 1, never 0, so a symbol compares greater than itself and
-            // sorting gives no stable order among duplicates.
             if (this.Index < symbol.Index)
             {
                 return -1;
             }
-            else
+            else if (this.Index > symbol.Index)
             {
                 return 1;
+            }
+            else
+            {
+                return 0;
             }
         }
         // -IComparable

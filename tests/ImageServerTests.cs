@@ -73,6 +73,22 @@ namespace MELMENEX.Tests
             return file;
         }
 
+        /// <summary>
+        /// Runs code that shows a message box, and closes the box as a user would.
+        /// </summary>
+        static void ClosingMessageBoxes(Action action)
+        {
+            System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 100 };
+            timer.Tick += (sender, e) =>
+            {
+                foreach (System.Windows.Forms.Form form in System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().ToArray())
+                    form.Close();
+            };
+            timer.Start();
+            action();
+            timer.Dispose();
+        }
+
         [Fact]
         public void SetPlugInVersionStartsANewLogAndReadsTheMainGroupRange()
         {
@@ -161,6 +177,13 @@ namespace MELMENEX.Tests
             server.GetImage(out image);
             byte[] blobLength = { 0, 0, (byte)(blob.Length >> 8), (byte)blob.Length };
             Assert.Equal(Record(0, 0, Concat(header, new byte[] { 0x04, 0 }, tables, blobLength, blob, new byte[4])), (byte[])image);
+
+            byte[] notAProject = Encoding.ASCII.GetBytes("not a project");
+            server.SetDeviceBlobBytes(TempFile(notAProject), notAProject.Length);
+            ClosingMessageBoxes(server.CreateRcpImage);
+            server.GetImage(out image);
+            Assert.Null(image);
+            Assert.Equal(0, server.ImageSize);
         }
 
         [Fact]

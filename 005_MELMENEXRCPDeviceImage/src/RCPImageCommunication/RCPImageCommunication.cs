@@ -83,6 +83,7 @@ namespace MELMENEX.RCPDeviceImage.RCPImageCommunication
 
                     // Registry-Keys wieder schließen
                     registryKeyInProcServer32.Close();
+                    registryKeyLocalServer32.Close();
                 }
                 registryKeyClasses.Close();
             }
@@ -295,8 +296,8 @@ namespace MELMENEX.RCPDeviceImage.RCPImageCommunication
 
             object oInnerProj;
             imageBuffer = image.CreateImageETS(this.plugInVersion, this.deviceBlobData, out oInnerProj);
-            // A null buffer from CreateImageETS throws here. CreateRcpImage catches it, and
-            // ImageSize keeps its previous value.
+            // A null buffer from CreateImageETS throws here. CreateRcpImage catches it and
+            // clears the image, so ImageSize is 0.
             imageBufferSize = imageBuffer.Length;
 
             if (imageBufferSize > 0)
@@ -575,6 +576,8 @@ namespace MELMENEX.RCPDeviceImage.RCPImageCommunication
                 System.Windows.Forms.MessageBox.Show(ex.Message.ToString());
                 System.Diagnostics.Trace.WriteLine("Error RCPImageCommunication_CreateRcpImage():" + ex.Message.ToString());
                 MELMENEX.pp.Utilities.Utilities.WriteLine(ex);
+                imageBuffer = null;
+                imageBufferSize = 0;
             }
         }
 
@@ -594,11 +597,13 @@ namespace MELMENEX.RCPDeviceImage.RCPImageCommunication
             {
                 byte[] blobData = imageBuffer;
                 string volImageFile = System.IO.Path.GetTempPath() + tempfilename;
-                System.IO.FileStream fs = new System.IO.FileStream(volImageFile, System.IO.FileMode.Create);
-                System.IO.BinaryWriter br = new System.IO.BinaryWriter(fs);
-                br.Write(blobData);
-                br.Close();
-                fs.Close();
+                using (System.IO.FileStream fs = new System.IO.FileStream(volImageFile, System.IO.FileMode.Create))
+                {
+                    System.IO.BinaryWriter br = new System.IO.BinaryWriter(fs);
+                    br.Write(blobData);
+                    br.Close();
+                    fs.Close();
+                }
 
                 System.Diagnostics.Trace.WriteLine(String.Format("Info RCPImageCommunication_GetImage():{0}={1}",
                                                  volImageFile, blobData.Length.ToString()));
@@ -615,7 +620,8 @@ namespace MELMENEX.RCPDeviceImage.RCPImageCommunication
 
         int IRCPImageCommunication.ImageSize
         {
-            // Set only by CreateImage. CreateRcpImagePP does not update it.
+            // Set by CreateImage, and 0 after a failed CreateRcpImage. CreateRcpImagePP
+            // does not update it.
             get { return imageBufferSize;}
         }
 

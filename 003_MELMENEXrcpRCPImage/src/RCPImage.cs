@@ -106,6 +106,7 @@ namespace MELMENEX.rcp.RCPImage
 			int index = windir.IndexOf(@"\", 0);
 			index = windir.IndexOf(@"\", index+1);
 			windir = windir.Substring(0, index+1);
+			Cursor previousCursor = Cursor.Current;
 			int cursor = LoadCursorFromFile(windir + "Cursors\\hourgla3.ani");
 			
 			if (cursor != 0) 
@@ -149,51 +150,57 @@ namespace MELMENEX.rcp.RCPImage
 				Utilities.WriteLine(string.Format("Info RCPImage/CreateImagePP(): LoadLibrary({0})={1}", RcpPPdllPath, hRcpPP.ToString()));
 				if (hRcpPP != 0) 
 				{
-					// Booleans are sent as 1 or 0, and the addresses are narrowed to short to fit
-					// the native signature.
-					SetImageData(
-						data.Manufacturer, 
-						(data.AbsoluteImage) ? (int)(1) : (int)(0), 
-						(short)(data.MinMaskVersion), 
-						data.MinMaskRevision, 
-						(short)(data.PhysAddress), 
-						(short)(data.DomainAddress),
-						(data.RepeaterPresent) ? (int)(1) : (int)(0));
-					
-					SetDatabaseHeaderCode((int)(GetDatabaseHeaderCode(ctxt)));
-					SetInnerProjectData(data);
-					SetProductData(data);
-					SetActionsTable(data);
-					
-					// build raw image
-					MemoryStream stream = new MemoryStream();
-					DeviceImage image = new DeviceImage();
-					// The managed image is written first and then handed to the native side to be
-					// checked and turned into the RCP image.
-					image.SaveImage(ctxt, data, stream);
-					byte[] buffer = stream.ToArray();
-					stream.Close();
-
-					// check raw image
-					object pOutImage = new object ();
-					if (buffer.Length > 0)
+					try
 					{
-						CreateRcpImage(buffer, buffer.Length, out pOutImage);
-						// This cast and the Length check throw if the native call leaves the out
-						// value null.
-						byte[] rcpimagebuffer = (byte[])pOutImage;
-						if (rcpimagebuffer.Length > 0)
+						// Booleans are sent as 1 or 0, and the addresses are narrowed to short to fit
+						// the native signature.
+						SetImageData(
+							data.Manufacturer, 
+							(data.AbsoluteImage) ? (int)(1) : (int)(0), 
+							(short)(data.MinMaskVersion), 
+							data.MinMaskRevision, 
+							(short)(data.PhysAddress), 
+							(short)(data.DomainAddress),
+							(data.RepeaterPresent) ? (int)(1) : (int)(0));
+						
+						SetDatabaseHeaderCode((int)(GetDatabaseHeaderCode(ctxt)));
+						SetInnerProjectData(data);
+						SetProductData(data);
+						SetActionsTable(data);
+						
+						// build raw image
+						MemoryStream stream = new MemoryStream();
+						DeviceImage image = new DeviceImage();
+						// The managed image is written first and then handed to the native side to be
+						// checked and turned into the RCP image.
+						image.SaveImage(ctxt, data, stream);
+						byte[] buffer = stream.ToArray();
+						stream.Close();
+
+						// check raw image
+						object pOutImage = new object ();
+						if (buffer.Length > 0)
 						{
-							Utilities.WriteLine("Info RCPImage/CreateImagePP(): RCPImage was successfully created");
-							MemoryStream rcpimagestream = new MemoryStream(rcpimagebuffer);
-							DeviceImage rcpimage = new DeviceImage();
-							rcpimage.LoadImage(null, ctxt, data, rcpimagestream);
-							rcpimagestream.Close();
-							CreateImageOutputFile(ctxt, data);
-						} 
+							CreateRcpImage(buffer, buffer.Length, out pOutImage);
+							// This cast and the Length check throw if the native call leaves the out
+							// value null.
+							byte[] rcpimagebuffer = (byte[])pOutImage;
+							if (rcpimagebuffer.Length > 0)
+							{
+								Utilities.WriteLine("Info RCPImage/CreateImagePP(): RCPImage was successfully created");
+								MemoryStream rcpimagestream = new MemoryStream(rcpimagebuffer);
+								DeviceImage rcpimage = new DeviceImage();
+								rcpimage.LoadImage(null, ctxt, data, rcpimagestream);
+								rcpimagestream.Close();
+								CreateImageOutputFile(ctxt, data);
+							} 
+						}
 					}
-					SetCursor(0);
-					FreeLibrary(hRcpPP);
+					finally
+					{
+						Cursor.Current = previousCursor;
+						FreeLibrary(hRcpPP);
+					}
 				} 
 				else
 				{
@@ -274,10 +281,10 @@ namespace MELMENEX.rcp.RCPImage
 								Utilities.WriteLine("Error RCPImage/CreateImagePP(): Failed to Create MELMENEX.rcp.RCPData.RCPImage.RCPImage instance.");
 							}
 							#endregion
-							SetCursor(0);
+							Cursor.Current = previousCursor;
 							return;
 						} 
-						SetCursor(0);
+						Cursor.Current = previousCursor;
 					}
 				} 
 				else
@@ -391,9 +398,7 @@ namespace MELMENEX.rcp.RCPImage
 				MemoryStream stream = new MemoryStream();
 				formatter.Serialize(stream, data.Product);
 				
-				// GetBuffer returns the whole internal buffer, so the block can carry unused zero
-				// bytes after the serialized data.
-				SqlBinary byteblock = new SqlBinary(stream.GetBuffer());
+				SqlBinary byteblock = new SqlBinary(stream.ToArray());
 				stream.Close();
 
 				if (byteblock.IsNull) 
@@ -455,272 +460,278 @@ namespace MELMENEX.rcp.RCPImage
 			Utilities.WriteLine(@"Info RCPImage/CreateImageOutputFile():"+filename);
 
 			StreamWriter tw = new StreamWriter(filename, false, System.Text.Encoding.ASCII);
-			tw.WriteLine(";");
-			tw.WriteLine(@"; BCU-Output:");
-			tw.WriteLine(@"; ===========");
-			// Splits the physical address into area.line.device; for example 0x1203 gives 1.2.3.
-			tw.WriteLine(@"; Adresse = {0}.{1}.{2}", (data.PhysAddress >> 12) & 0x0F, (data.PhysAddress >> 8) & 0x0F, data.PhysAddress & 0x0FF);
-			if (data.Product != null)
+			try
 			{
-				tw.WriteLine(@"; Produkt = {0}", data.Product.Name);
-			}
-			tw.WriteLine(";");
-			tw.WriteLine();
-
-			for (int i = (int)CreateImageContext.MemoryResourceIndex.Part4; 
-				i <= (int)CreateImageContext.MemoryResourceIndex.Part8; 
-				i++)
-			{
-				CreateImageContext.MemoryResource res = ctxt.MemResources[i];
-				if (res != null)
+				tw.WriteLine(";");
+				tw.WriteLine(@"; BCU-Output:");
+				tw.WriteLine(@"; ===========");
+				// Splits the physical address into area.line.device; for example 0x1203 gives 1.2.3.
+				tw.WriteLine(@"; Adresse = {0}.{1}.{2}", (data.PhysAddress >> 12) & 0x0F, (data.PhysAddress >> 8) & 0x0F, data.PhysAddress & 0x0FF);
+				if (data.Product != null)
 				{
-					tw.WriteLine();
-					tw.WriteLine(";");
-					string part = ((CreateImageContext.MemoryResourceIndex)((byte)i)).ToString();
-					tw.WriteLine(@"; Part {0}:", part);
-					tw.WriteLine(@"; " + "======" + new string('=', part.Length));
-					string[] PartPtrs = new string[] 
-						{
-							@"Init", 
-							@"Main", 
-							@"Save", 
-							@"Param", 
-							@"IOTab", 
-							@"FctTab" 
-						};
+					tw.WriteLine(@"; Produkt = {0}", data.Product.Name);
+				}
+				tw.WriteLine(";");
+				tw.WriteLine();
 
-					for (uint y = 0; y < res.SegmentCount; y++)
+				for (int i = (int)CreateImageContext.MemoryResourceIndex.Part4; 
+					i <= (int)CreateImageContext.MemoryResourceIndex.Part8; 
+					i++)
+				{
+					CreateImageContext.MemoryResource res = ctxt.MemResources[i];
+					if (res != null)
 					{
-						CreateImageContext.Segment seg = res.GetSegment(y);
-						if (seg != null && seg.HasData)
-						{
-							tw.WriteLine();
-							tw.WriteLine(@"{0}: ; (offset: ${1:X4})", seg.SegmentId, seg.BaseAddr);
-							uint max = seg.AllocData(0);
-							uint x = 0;
-
-							switch (seg.SegmentId)
+						tw.WriteLine();
+						tw.WriteLine(";");
+						string part = ((CreateImageContext.MemoryResourceIndex)((byte)i)).ToString();
+						tw.WriteLine(@"; Part {0}:", part);
+						tw.WriteLine(@"; " + "======" + new string('=', part.Length));
+						string[] PartPtrs = new string[] 
 							{
-								case CreateImageContext.SegmentId.Pointer16Bit:
-									uint pbsizebyte = ExtractDWord(res.CompiledData, seg.BaseAddr - res.BaseAddr);
-									// The first dword holds the block size in bytes and counts
-									// itself, so 0x1C bytes gives 6 pointers after it.
-									uint pbsize = (pbsizebyte / 4) - 1; // ohne ApplicationVersion
-									x = 4;
-									tw.WriteLine(@"PtrBlock:	${0:X8} ; size in byte", pbsizebyte);
-									for (uint z = 0; z < pbsize; z++)
-									{
-										uint pval = ExtractDWord(res.CompiledData, seg.BaseAddr - res.BaseAddr + x);
-										string p;
-										// Pointers past the six known names are labelled by their
-										// index.
-										if( z < PartPtrs.Length )
+								@"Init", 
+								@"Main", 
+								@"Save", 
+								@"Param", 
+								@"IOTab", 
+								@"FctTab" 
+							};
+
+						for (uint y = 0; y < res.SegmentCount; y++)
+						{
+							CreateImageContext.Segment seg = res.GetSegment(y);
+							if (seg != null && seg.HasData)
+							{
+								tw.WriteLine();
+								tw.WriteLine(@"{0}: ; (offset: ${1:X4})", seg.SegmentId, seg.BaseAddr);
+								uint max = seg.AllocData(0);
+								uint x = 0;
+
+								switch (seg.SegmentId)
+								{
+									case CreateImageContext.SegmentId.Pointer16Bit:
+										uint pbsizebyte = ExtractDWord(res.CompiledData, seg.BaseAddr - res.BaseAddr);
+										// The first dword holds the block size in bytes and counts
+										// itself, so 0x1C bytes gives 6 pointers after it.
+										uint pbsize = (pbsizebyte / 4) - 1; // ohne ApplicationVersion
+										x = 4;
+										tw.WriteLine(@"PtrBlock:	${0:X8} ; size in byte", pbsizebyte);
+										for (uint z = 0; z < pbsize; z++)
 										{
-											p = PartPtrs[z];
-										} 
-										else
-										{
-											p = string.Format("Ptr_{0}", z);
-										}
-										tw.WriteLine(@"{0}Ptr:	${1:X8}", p, pval);
-										x += 4;
-									}
-									break;
-
-								case CreateImageContext.SegmentId.AddrTableLength:
-									ushort atsize = ExtractWord(res.CompiledData, seg.BaseAddr - res.BaseAddr);
-									x = 2;
-									tw.WriteLine(@"Count:	${0:X4}", atsize);
-									for (uint z = 0; z < atsize; z++)
-									{
-										ushort aval = ExtractWord(res.CompiledData, seg.BaseAddr - res.BaseAddr + x);
-										x += 2;
-										tw.WriteLine(@"	${0:X4}", aval);
-									}
-									break;
-
-								case CreateImageContext.SegmentId.SecurityKeyTable:
-									object obj = ctxt.GetPropertyValue(1, 53);
-									if (obj == null)
-									{
-										break;
-									}
-									byte[] objKeys = (byte[])obj;
-									// Only the count byte of the key table is printed; the
-									// remaining segment bytes fall through to the generic hex
-									// dump.
-									ushort count = objKeys[0];
-									x = 1;
-									tw.WriteLine(@"Count:	${0:X4}", count);
-									break;
-
-								case CreateImageContext.SegmentId.Association:
-									ushort asize = ExtractWord(res.CompiledData, seg.BaseAddr - res.BaseAddr);
-									x = 2;
-									tw.WriteLine(@"Count:	${0:X4} ; {1} format", asize, ctxt.UseShortAssociationTableFormat ? "short" : "long");
-									if (ctxt.UseShortAssociationTableFormat)
-									{
-										for (uint z = 0; z < asize; z++)
-										{
-											byte v1 = res.CompiledData[seg.BaseAddr - res.BaseAddr + x];
-											byte v2 = res.CompiledData[seg.BaseAddr - res.BaseAddr + x + 1];
-											x += 2;
-											tw.WriteLine(@"	${0:X2} ${1:X2}", v1, v2);
-										}
-									}
-									else
-									{
-										for (uint z = 0; z < asize; z++)
-										{
-											ushort v1 = ExtractWord(res.CompiledData, seg.BaseAddr - res.BaseAddr + x);
-											ushort v2 = ExtractWord(res.CompiledData, seg.BaseAddr - res.BaseAddr + x + 2);
-											x += 4;
-											tw.WriteLine(@"	${0:X4} ${1:X4}", v1, v2);
-										}
-									}
-									break;
-
-								case CreateImageContext.SegmentId.MappingAttribute:
-									ushort lasize = ExtractWord(res.CompiledData, seg.BaseAddr - res.BaseAddr);
-									x = 2;
-									tw.WriteLine(@"Count:	${0:X4}", lasize);
-									for (uint z = 0; z < lasize; z++)
-									{
-										tw.WriteLine(@"	${0:X2} ${1:X2}", res.CompiledData[seg.BaseAddr - res.BaseAddr + x], res.CompiledData[seg.BaseAddr - res.BaseAddr + x + 1]);
-										x += 2;
-									}
-									break;
-
-								case CreateImageContext.SegmentId.ManagementTable:
-									ushort mtsize = ExtractWord(res.CompiledData, seg.BaseAddr - res.BaseAddr);
-									x = 2;
-									tw.WriteLine(@"Count:	${0:X4}", mtsize);
-									for (uint z = 0; z < mtsize; z++)
-									{
-										uint mtprop = ExtractDWord(res.CompiledData, seg.BaseAddr - res.BaseAddr + x);
-										tw.WriteLine(@"	${0:X8} ${1:X2}", mtprop, res.CompiledData[seg.BaseAddr - res.BaseAddr + x + 4]);
-										x += (4 + 1);
-									}
-									break;
-
-								case CreateImageContext.SegmentId.ApplicationParameter:
-									ushort fmax = ctxt.AllocFunctionTabEntries(0);
-									ushort pl = 0;
-									// A "PARAM_n:" label is printed where a function table entry's
-									// parameter offset matches, and lines wrap after 16 bytes.
-									while (x < max)
-									{
-										for (ushort p = 0; p < fmax; p++)
-										{
-											if (x == ctxt.FunctionTable[p].ParamOffset)
+											uint pval = ExtractDWord(res.CompiledData, seg.BaseAddr - res.BaseAddr + x);
+											string p;
+											// Pointers past the six known names are labelled by their
+											// index.
+											if( z < PartPtrs.Length )
 											{
-												if (pl > 0)
-												{
-													tw.WriteLine();
-													pl = 0;
-												}
-												tw.Write(@"PARAM_{0}:	", p);
-												break;
+												p = PartPtrs[z];
+											} 
+											else
+											{
+												p = string.Format("Ptr_{0}", z);
+											}
+											tw.WriteLine(@"{0}Ptr:	${1:X8}", p, pval);
+											x += 4;
+										}
+										break;
+
+									case CreateImageContext.SegmentId.AddrTableLength:
+										ushort atsize = ExtractWord(res.CompiledData, seg.BaseAddr - res.BaseAddr);
+										x = 2;
+										tw.WriteLine(@"Count:	${0:X4}", atsize);
+										for (uint z = 0; z < atsize; z++)
+										{
+											ushort aval = ExtractWord(res.CompiledData, seg.BaseAddr - res.BaseAddr + x);
+											x += 2;
+											tw.WriteLine(@"	${0:X4}", aval);
+										}
+										break;
+
+									case CreateImageContext.SegmentId.SecurityKeyTable:
+										object obj = ctxt.GetPropertyValue(1, 53);
+										if (obj == null)
+										{
+											break;
+										}
+										byte[] objKeys = (byte[])obj;
+										// Only the count byte of the key table is printed; the
+										// remaining segment bytes fall through to the generic hex
+										// dump.
+										ushort count = objKeys[0];
+										x = 1;
+										tw.WriteLine(@"Count:	${0:X4}", count);
+										break;
+
+									case CreateImageContext.SegmentId.Association:
+										ushort asize = ExtractWord(res.CompiledData, seg.BaseAddr - res.BaseAddr);
+										x = 2;
+										tw.WriteLine(@"Count:	${0:X4} ; {1} format", asize, ctxt.UseShortAssociationTableFormat ? "short" : "long");
+										if (ctxt.UseShortAssociationTableFormat)
+										{
+											for (uint z = 0; z < asize; z++)
+											{
+												byte v1 = res.CompiledData[seg.BaseAddr - res.BaseAddr + x];
+												byte v2 = res.CompiledData[seg.BaseAddr - res.BaseAddr + x + 1];
+												x += 2;
+												tw.WriteLine(@"	${0:X2} ${1:X2}", v1, v2);
 											}
 										}
-										if (pl >= 16)
+										else
 										{
-											tw.WriteLine();
-											pl = 0;
-											tw.Write(@"	");
+											for (uint z = 0; z < asize; z++)
+											{
+												ushort v1 = ExtractWord(res.CompiledData, seg.BaseAddr - res.BaseAddr + x);
+												ushort v2 = ExtractWord(res.CompiledData, seg.BaseAddr - res.BaseAddr + x + 2);
+												x += 4;
+												tw.WriteLine(@"	${0:X4} ${1:X4}", v1, v2);
+											}
+										}
+										break;
+
+									case CreateImageContext.SegmentId.MappingAttribute:
+										ushort lasize = ExtractWord(res.CompiledData, seg.BaseAddr - res.BaseAddr);
+										x = 2;
+										tw.WriteLine(@"Count:	${0:X4}", lasize);
+										for (uint z = 0; z < lasize; z++)
+										{
+											tw.WriteLine(@"	${0:X2} ${1:X2}", res.CompiledData[seg.BaseAddr - res.BaseAddr + x], res.CompiledData[seg.BaseAddr - res.BaseAddr + x + 1]);
+											x += 2;
+										}
+										break;
+
+									case CreateImageContext.SegmentId.ManagementTable:
+										ushort mtsize = ExtractWord(res.CompiledData, seg.BaseAddr - res.BaseAddr);
+										x = 2;
+										tw.WriteLine(@"Count:	${0:X4}", mtsize);
+										for (uint z = 0; z < mtsize; z++)
+										{
+											uint mtprop = ExtractDWord(res.CompiledData, seg.BaseAddr - res.BaseAddr + x);
+											tw.WriteLine(@"	${0:X8} ${1:X2}", mtprop, res.CompiledData[seg.BaseAddr - res.BaseAddr + x + 4]);
+											x += (4 + 1);
+										}
+										break;
+
+									case CreateImageContext.SegmentId.ApplicationParameter:
+										ushort fmax = ctxt.AllocFunctionTabEntries(0);
+										ushort pl = 0;
+										// A "PARAM_n:" label is printed where a function table entry's
+										// parameter offset matches, and lines wrap after 16 bytes.
+										while (x < max)
+										{
+											for (ushort p = 0; p < fmax; p++)
+											{
+												if (x == ctxt.FunctionTable[p].ParamOffset)
+												{
+													if (pl > 0)
+													{
+														tw.WriteLine();
+														pl = 0;
+													}
+													tw.Write(@"PARAM_{0}:	", p);
+													break;
+												}
+											}
+											if (pl >= 16)
+											{
+												tw.WriteLine();
+												pl = 0;
+												tw.Write(@"	");
+											}
+											if (pl > 0)
+											{
+												tw.Write(@" ");
+											}
+											tw.Write(@"{0:X2}", res.CompiledData[seg.BaseAddr - res.BaseAddr + x]);
+											x++;
+											pl++;
 										}
 										if (pl > 0)
+										{
+											tw.WriteLine();
+										}
+										break;
+
+									default: 
+										// Segment types without a case are skipped entirely, with no
+										// hex dump.
+										continue;
+								}
+								
+								// Any segment bytes not already decoded, up to the allocated size, are
+								// dumped 16 per line.
+								while (x < max)
+								{
+									tw.Write(@"	");
+									for (uint z = 0; z < 16 && x < max; z++, x++)
+									{
+										if (z > 0)
 										{
 											tw.Write(@" ");
 										}
 										tw.Write(@"{0:X2}", res.CompiledData[seg.BaseAddr - res.BaseAddr + x]);
-										x++;
-										pl++;
 									}
-									if (pl > 0)
-									{
-										tw.WriteLine();
-									}
-									break;
-
-								default: 
-									// Segment types without a case are skipped entirely, with no
-									// hex dump.
-									continue;
-							}
-							
-							// Any segment bytes not already decoded, up to the allocated size, are
-							// dumped 16 per line.
-							while (x < max)
-							{
-								tw.Write(@"	");
-								for (uint z = 0; z < 16 && x < max; z++, x++)
-								{
-									if (z > 0)
-									{
-										tw.Write(@" ");
-									}
-									tw.Write(@"{0:X2}", res.CompiledData[seg.BaseAddr - res.BaseAddr + x]);
+									tw.WriteLine();
 								}
-								tw.WriteLine();
 							}
 						}
 					}
 				}
-			}
-			tw.WriteLine();
+				tw.WriteLine();
 
-			#region write properties
-			for (int objnum = 0; objnum < ctxt.GetPropertyValueObjects(); objnum++)
-			{
-				System.Collections.Hashtable props = ctxt.GetPropertyValues(objnum);
-				if (props != null && props.Count > 0)
+				#region write properties
+				for (int objnum = 0; objnum < ctxt.GetPropertyValueObjects(); objnum++)
 				{
-					tw.WriteLine();
-					tw.WriteLine(@";");
-					tw.WriteLine(@"; Property Values in Object#{0}:", objnum);
-					tw.WriteLine(@"; ===============================");
-
-					foreach (System.Collections.DictionaryEntry de in props)
+					System.Collections.Hashtable props = ctxt.GetPropertyValues(objnum);
+					if (props != null && props.Count > 0)
 					{
-						tw.Write(@"PropId_{0}:	", de.Key);
-						byte[] arr;
-						// A property value is either a single byte or a byte array; any other type
-						// makes the cast throw.
-						if (de.Value is byte)
-						{
-							arr = new byte[1] { (byte)de.Value };
-						}
-						else
-						{
-							arr = (byte[])de.Value;
-						}
+						tw.WriteLine();
+						tw.WriteLine(@";");
+						tw.WriteLine(@"; Property Values in Object#{0}:", objnum);
+						tw.WriteLine(@"; ===============================");
 
-						int pl = 0;
-						for (int z = 0; z < arr.Length; z++, pl++)
+						foreach (System.Collections.DictionaryEntry de in props)
 						{
-							if (pl >= 16)
+							tw.Write(@"PropId_{0}:	", de.Key);
+							byte[] arr;
+							// A property value is either a single byte or a byte array; any other type
+							// makes the cast throw.
+							if (de.Value is byte)
 							{
-								tw.WriteLine();
-								pl = 0;
-								tw.Write(@"	");
+								arr = new byte[1] { (byte)de.Value };
+							}
+							else
+							{
+								arr = (byte[])de.Value;
+							}
+
+							int pl = 0;
+							for (int z = 0; z < arr.Length; z++, pl++)
+							{
+								if (pl >= 16)
+								{
+									tw.WriteLine();
+									pl = 0;
+									tw.Write(@"	");
+								}
+								if (pl > 0)
+								{
+									tw.Write(@" ");
+								}
+								tw.Write(@"{0:X2}", arr[z]);
 							}
 							if (pl > 0)
 							{
-								tw.Write(@" ");
+								tw.WriteLine();
 							}
-							tw.Write(@"{0:X2}", arr[z]);
-						}
-						if (pl > 0)
-						{
-							tw.WriteLine();
 						}
 					}
 				}
-			}
-			#endregion
+				#endregion
 
-			tw.Close();
+			}
+			finally
+			{
+				tw.Close();
+			}
 		}
 	}
 }

@@ -91,6 +91,7 @@ namespace MELMENEX.rcp.RCPImage
 		public void CreateToolBImage(CreateImageContext ctxt, CreateImageData data, ChangeHint hint)
 		{
 			#region set cursors
+			Cursor previousCursor = Cursor.Current;
 			int cursor = LoadCursorFromFile(
 				System.IO.Path.Combine(
 				System.Environment.GetEnvironmentVariable("windir"), 
@@ -131,11 +132,11 @@ namespace MELMENEX.rcp.RCPImage
 			       data.DomainAddress,
 			       data.RepeaterPresent);
 				
-				// If the first call fails, nothing else is sent and the library stays loaded,
-				// because FreeLibrary further down is skipped.
+				// If the first call fails, nothing else is sent and the library is freed.
 				if (!result)
 				{
-					SetCursor(0);
+					Cursor.Current = previousCursor;
+					FreeLibrary(hRcpPP);
 					return;
 				}
 				#endregion 
@@ -205,7 +206,7 @@ namespace MELMENEX.rcp.RCPImage
 						foo.Add(@"ProjectedImage", projectedImage);
 					}
 				}
-				SetCursor(0);
+				Cursor.Current = previousCursor;
 				FreeLibrary(hRcpPP);
 			} 
 			else

@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.Windows.Forms;
 using System.Runtime.InteropServices;
 using System.Reflection;
-using System.Reflection.Emit;
 using System.Data.SqlTypes;
 using System.IO;
 using System.Collections;
@@ -101,7 +100,7 @@ namespace MELMENEX.rcp.RCPImage
 			#region set cursors
 			// Takes the part of the system directory up to the second backslash, so
 			// "C:\Windows\System32" becomes "C:\Windows\".
-			string windir = System.Environment.SystemDirectory.ToString();
+			string windir = System.Environment.SystemDirectory;
 
 			int index = windir.IndexOf(@"\", 0);
 			index = windir.IndexOf(@"\", index+1);
@@ -141,10 +140,8 @@ namespace MELMENEX.rcp.RCPImage
 			#region call RCPImage dll
 			if (dev) 
 			{
-				string apppath2= apppath;
-
 				// Goes one more folder up and looks for the helper in "\Plugin" beside "bin".
-				apppath2 = apppath2.Substring(0, apppath2.LastIndexOf(@"/"));
+				string apppath2 = apppath.Substring(0, apppath.LastIndexOf(@"/"));
 				string RcpPPdllPath = apppath2+@"\Plugin\"+RcpPPdll;
 				int hRcpPP = LoadLibrary(RcpPPdllPath);
 				Utilities.WriteLine(string.Format("Info RCPImage/CreateImagePP(): LoadLibrary({0})={1}", RcpPPdllPath, hRcpPP.ToString()));
@@ -156,14 +153,14 @@ namespace MELMENEX.rcp.RCPImage
 						// the native signature.
 						SetImageData(
 							data.Manufacturer, 
-							(data.AbsoluteImage) ? (int)(1) : (int)(0), 
+							data.AbsoluteImage ? 1 : 0, 
 							(short)(data.MinMaskVersion), 
 							data.MinMaskRevision, 
 							(short)(data.PhysAddress), 
 							(short)(data.DomainAddress),
-							(data.RepeaterPresent) ? (int)(1) : (int)(0));
+							data.RepeaterPresent ? 1 : 0);
 						
-						SetDatabaseHeaderCode((int)(GetDatabaseHeaderCode(ctxt)));
+						SetDatabaseHeaderCode(GetDatabaseHeaderCode(ctxt));
 						SetInnerProjectData(data);
 						SetProductData(data);
 						SetActionsTable(data);
@@ -178,7 +175,7 @@ namespace MELMENEX.rcp.RCPImage
 						stream.Close();
 
 						// check raw image
-						object pOutImage = new object ();
+						object pOutImage;
 						if (buffer.Length > 0)
 						{
 							CreateRcpImage(buffer, buffer.Length, out pOutImage);
@@ -238,9 +235,9 @@ namespace MELMENEX.rcp.RCPImage
 							
 								#region call method
 								object[] args = new object[3];
-								args[0] = (object)(ctxt);
-								args[1] = (object)(data);
-								args[2] = (object)(hint);
+								args[0] = ctxt;
+								args[1] = data;
+								args[2] = hint;
 								ParameterModifier[] mod = new ParameterModifier[1];
 								mod[0]=new ParameterModifier(3);
 								mod[0][0]=true;//context
@@ -260,18 +257,18 @@ namespace MELMENEX.rcp.RCPImage
 								}
 								catch (MissingMethodException excpt)
 								{
-									Utilities.WriteLine("Error RCPImage/CreateImagePP(): MissingMethodException:" + excpt.Message.ToString());
-									MessageBox.Show(excpt.Message.ToString());
+									Utilities.WriteLine("Error RCPImage/CreateImagePP(): MissingMethodException:" + excpt.Message);
+									MessageBox.Show(excpt.Message);
 								}
 								catch (TargetException excpt)
 								{
-									Utilities.WriteLine("Error RCPImage/CreateImagePP(): TargetException:" + excpt.Message.ToString());
-									MessageBox.Show(excpt.Message.ToString());
+									Utilities.WriteLine("Error RCPImage/CreateImagePP(): TargetException:" + excpt.Message);
+									MessageBox.Show(excpt.Message);
 								}
 								catch (Exception excpt)
 								{
-									Utilities.WriteLine("Error RCPImage/CreateImagePP(): Exception:" + excpt.Message.ToString());
-									MessageBox.Show(excpt.Message.ToString());
+									Utilities.WriteLine("Error RCPImage/CreateImagePP(): Exception:" + excpt.Message);
+									MessageBox.Show(excpt.Message);
 								}
 								#endregion
 							}
@@ -368,8 +365,8 @@ namespace MELMENEX.rcp.RCPImage
 					if (!addrtbl.ContainsKey(id))
 					{
 						addrtbl.Add(id, (int)(adata.GroupAddress));
-						sendtbl.Add(id, (bool)(true));
-						acktbl.Add(id, (bool)(adata.GroupSpeaker));
+						sendtbl.Add(id, true);
+						acktbl.Add(id, adata.GroupSpeaker);
 					}
 				}
 				return SetActionsData(addrtbl, sendtbl, acktbl);
@@ -483,7 +480,7 @@ namespace MELMENEX.rcp.RCPImage
 					{
 						tw.WriteLine();
 						tw.WriteLine(";");
-						string part = ((CreateImageContext.MemoryResourceIndex)((byte)i)).ToString();
+						string part = ((CreateImageContext.MemoryResourceIndex)i).ToString();
 						tw.WriteLine(@"; Part {0}:", part);
 						tw.WriteLine(@"; " + "======" + new string('=', part.Length));
 						string[] PartPtrs = new string[] 

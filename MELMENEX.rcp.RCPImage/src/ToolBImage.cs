@@ -2,7 +2,6 @@ using System;
 using System.Windows.Forms;
 using System.Runtime.InteropServices;
 using System.Reflection;
-using System.Reflection.Emit;
 using System.Data.SqlTypes;
 using System.IO;
 using System.Collections;
@@ -51,7 +50,7 @@ namespace MELMENEX.rcp.RCPImage
 		[DllImport("PPToolB.dll",CallingConvention=CallingConvention.StdCall,CharSet=System.Runtime.InteropServices.CharSet.Auto,SetLastError=true)]
 		protected static extern bool SetApplicationProgramID(
 			int deviceType0,
-			short verison_0,
+			short version_0,
 			int deviceType1,
 			short version_1);
 
@@ -116,11 +115,11 @@ namespace MELMENEX.rcp.RCPImage
 			pathDLLToolB = System.IO.Path.Combine(pathDLLToolB.Substring(0, pathDLLToolB.LastIndexOf("\\bin")),@"plugin\PPToolB.dll");
 			
 			// call dll
-			int hRcpPP = LoadLibrary(pathDLLToolB);
+			int hPPToolB = LoadLibrary(pathDLLToolB);
 			#endregion
 
 			#region imported image functions
-			if (hRcpPP != 0) 
+			if (hPPToolB != 0) 
 			{
 				#region set image data
 				bool result = SetImageData(
@@ -136,7 +135,7 @@ namespace MELMENEX.rcp.RCPImage
 				if (!result)
 				{
 					Cursor.Current = previousCursor;
-					FreeLibrary(hRcpPP);
+					FreeLibrary(hPPToolB);
 					return;
 				}
 				#endregion 
@@ -176,14 +175,13 @@ namespace MELMENEX.rcp.RCPImage
 				
 
 				result &= SetCode(GetCode(ctxt));
-				GetAdditionalProperty(ctxt);
 				// The additional property string is empty when the context holds no
 				// "AdditionalProperty" key.
 				result &= AdditionalProperty(GetAdditionalProperty(ctxt));
 				result &= SetAdditionalParameter(ctxt);
 
 				// create image
-				object pOutImage = new object ();
+				object pOutImage;
 				result &= NewImage(out pOutImage);
 				// The cast expects the native side to return a byte array; a null result gives a
 				// null here and the image is not stored.
@@ -196,18 +194,18 @@ namespace MELMENEX.rcp.RCPImage
 					{
 						ctxt.AdditionalData = new Hashtable();
 					} 
-					Hashtable foo = (Hashtable)ctxt.AdditionalData;
-					if(foo.ContainsKey(@"ProjectedImage")) 
+					Hashtable additionalData = (Hashtable)ctxt.AdditionalData;
+					if(additionalData.ContainsKey(@"ProjectedImage")) 
 					{
-						foo[@"ProjectedImage"] = projectedImage;
+						additionalData[@"ProjectedImage"] = projectedImage;
 					}
 					else 
 					{
-						foo.Add(@"ProjectedImage", projectedImage);
+						additionalData.Add(@"ProjectedImage", projectedImage);
 					}
 				}
 				Cursor.Current = previousCursor;
-				FreeLibrary(hRcpPP);
+				FreeLibrary(hPPToolB);
 			} 
 			else
 			{
@@ -229,8 +227,7 @@ namespace MELMENEX.rcp.RCPImage
 					SqlBinary eRoot = (SqlBinary)data.InnerProject;
 					if (!eRoot.IsNull) 
 					{
-						byte[] rootblock = eRoot.Value;
-						return rootblock;
+						return eRoot.Value;
 					}
 				}
 			}
@@ -260,7 +257,7 @@ namespace MELMENEX.rcp.RCPImage
 
 		protected string GetAdditionalProperty(CreateImageContext ctxt)
 		{
-			string addtionalProperty = "";
+			string additionalProperty = "";
 			if (ctxt.AdditionalData != null)
 			{
 				Hashtable additionalData = (Hashtable)ctxt.AdditionalData;
@@ -268,11 +265,11 @@ namespace MELMENEX.rcp.RCPImage
 				{
 					if (additionalData.ContainsKey(@"AdditionalProperty")) 
 					{
-						addtionalProperty = (string)additionalData[@"AdditionalProperty"];
+						additionalProperty = (string)additionalData[@"AdditionalProperty"];
 					}
 				}
 			}
-			return addtionalProperty;
+			return additionalProperty;
 		}
 
 		/// <summary>

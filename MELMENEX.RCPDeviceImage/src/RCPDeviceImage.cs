@@ -77,15 +77,15 @@ namespace MELMENEX.RCPDeviceImage
 			// Registered before the form starts, so clients can connect as soon as the message
 			// loop runs.
 			RegisterCom();
-			RCPDeviceImage trivial = new RCPDeviceImage();
+			RCPDeviceImage form = new RCPDeviceImage();
 
-			trivial.ShowInTaskbar = false;
+			form.ShowInTaskbar = false;
 			// No taskbar entry and zero opacity keep the window invisible. ShowDialog blocks until
 			// Exit is called.
-			trivial.Opacity = 0;
+			form.Opacity = 0;
 			System.Diagnostics.Trace.WriteLine(String.Format("[{0}: RCPDEVICEIMAG::Main()]",
 				System.DateTime.Now.ToString()));
-			trivial.ShowDialog();
+			form.ShowDialog();
 		}
 		#endregion Main [STAThread]
 

@@ -115,8 +115,8 @@ namespace MELMENEX.RCPDeviceImage.RCPImageCommunication
 
         private System.Data.SqlTypes.SqlBinary deviceBlobData;
 
-        protected internal MELMENEX.pp.ProductData.CreateImageContext ctimcx; // structure CREATEIMAGE_CONTEXT
-        protected internal MELMENEX.pp.ProductData.CreateImageData ctimdt; // structure CREATEIMAGE_DATA
+        protected internal MELMENEX.pp.ProductData.CreateImageContext createImageContext; // structure CREATEIMAGE_CONTEXT
+        protected internal MELMENEX.pp.ProductData.CreateImageData createImageData; // structure CREATEIMAGE_DATA
 
         protected internal byte[] imageBuffer;
         protected internal int imageBufferSize;
@@ -274,7 +274,7 @@ namespace MELMENEX.RCPDeviceImage.RCPImageCommunication
 
         #endregion
 
-        #region funtions
+        #region functions
 
         /// <summary>
         /// Builds the download image from the collected maps, address values and stored blob. Maps
@@ -289,7 +289,7 @@ namespace MELMENEX.RCPDeviceImage.RCPImageCommunication
             image.SetDownloadEvent(true);
             // Null only when no blob has been set. An empty blob given to SetDeviceBlobData leaves
             // it Null, but one given to SetDeviceBlobBytes does not.
-            image.FirstDownload = deviceBlobData.IsNull ? true : false;
+            image.FirstDownload = deviceBlobData.IsNull;
             // Only the physical address, domain address and header code come from callers. The
             // values stored by SetImagCommData are used only by CreateRcpImagePP.
             image.SetImagCommData(7, 0, 6064, 0, (short)physAddress, (short)domainAddress, 0, nDatabaseHeaderCode);
@@ -489,7 +489,7 @@ namespace MELMENEX.RCPDeviceImage.RCPImageCommunication
                 s.type = type[i];
                 // A type of -1 marks a sub group without associations. The same type value is also
                 // stored as the object size.
-                s.HasAssociations = s.type == -1 ? false : true;
+                s.HasAssociations = s.type != -1;
                 s.passThrough = passThrough[i];
                 s.central = central[i];
                 s.groupAddress = groupaddress[i];
@@ -535,7 +535,7 @@ namespace MELMENEX.RCPDeviceImage.RCPImageCommunication
                 s.name = name[i] == null ? "" : name[i];
                 s.description = description[i];
                 s.type = type[i];
-                s.HasAssociations = s.type == -1 ? false : true;
+                s.HasAssociations = s.type != -1;
                 s.passThrough = passThrough[i];
                 s.central = central[i];
                 s.groupAddress = groupaddress[i];
@@ -573,8 +573,8 @@ namespace MELMENEX.RCPDeviceImage.RCPImageCommunication
             }
             catch (System.Exception ex)
             {
-                System.Windows.Forms.MessageBox.Show(ex.Message.ToString());
-                System.Diagnostics.Trace.WriteLine("Error RCPImageCommunication_CreateRcpImage():" + ex.Message.ToString());
+                System.Windows.Forms.MessageBox.Show(ex.Message);
+                System.Diagnostics.Trace.WriteLine("Error RCPImageCommunication_CreateRcpImage():" + ex.Message);
                 MELMENEX.pp.Utilities.Utilities.WriteLine(ex);
                 imageBuffer = null;
                 imageBufferSize = 0;
@@ -595,18 +595,17 @@ namespace MELMENEX.RCPDeviceImage.RCPImageCommunication
         {
             get
             {
-                byte[] blobData = imageBuffer;
                 string volImageFile = System.IO.Path.GetTempPath() + tempfilename;
                 using (System.IO.FileStream fs = new System.IO.FileStream(volImageFile, System.IO.FileMode.Create))
                 {
                     System.IO.BinaryWriter br = new System.IO.BinaryWriter(fs);
-                    br.Write(blobData);
+                    br.Write(imageBuffer);
                     br.Close();
                     fs.Close();
                 }
 
                 System.Diagnostics.Trace.WriteLine(String.Format("Info RCPImageCommunication_GetImage():{0}={1}",
-                                                 volImageFile, blobData.Length.ToString()));
+                                                 volImageFile, imageBuffer.Length.ToString()));
                 return (volImageFile);
             }
         }
@@ -640,7 +639,7 @@ namespace MELMENEX.RCPDeviceImage.RCPImageCommunication
             image.SetAssociationTab(this.subIndexMap, this.assSendMap, this.assAcknowledgeMap);
             image.SetDownloadEvent(true);
             // A missing inner project is treated as a first download.
-            image.FirstDownload = this.InnerProj == null ? true : false;
+            image.FirstDownload = this.InnerProj == null;
             imageBuffer = image.CreateImagePPWithBuffer(imgBuffer);
             if (imageBuffer != null && imageBuffer.Length > 0)
             {
@@ -685,9 +684,7 @@ namespace MELMENEX.RCPDeviceImage.RCPImageCommunication
         void IRCPImageCommunication.RcpPath(out string rcppath)
         {
             string rcpdevimg = System.Reflection.Assembly.GetExecutingAssembly().Location;
-            rcpdevimg = rcpdevimg.Substring(0,rcpdevimg.LastIndexOf(System.IO.Path.DirectorySeparatorChar));
-            rcppath = rcpdevimg;
-            rcppath = rcppath + System.IO.Path.DirectorySeparatorChar;
+            rcppath = rcpdevimg.Substring(0,rcpdevimg.LastIndexOf(System.IO.Path.DirectorySeparatorChar)) + System.IO.Path.DirectorySeparatorChar;
         }
 
         #region FOR SAVING BLOB AND IMAGE STATIC CODE
@@ -751,16 +748,16 @@ namespace MELMENEX.RCPDeviceImage.RCPImageCommunication
             if (assAcknowledgeMap == null) assAcknowledgeMap = new System.Collections.Hashtable();
             for (int i = 0; i < subGroupId.Length; i++)
             {
-                assMap.Add(subGroupId[i].ToString().ToLower(), deviceCommObjectId[i]);
-                assSendMap.Add(subGroupId[i].ToString().ToLower(), send[i]);
-                assAcknowledgeMap.Add(subGroupId[i].ToString().ToLower(), acknowledge[i]);
+                assMap.Add(subGroupId[i].ToLower(), deviceCommObjectId[i]);
+                assSendMap.Add(subGroupId[i].ToLower(), send[i]);
+                assAcknowledgeMap.Add(subGroupId[i].ToLower(), acknowledge[i]);
                 System.Diagnostics.Trace.WriteLine(String.Format("SetAssociation(): subGroupId={0}; deviceCommObjectId={1}.", 
-                                                                    subGroupId[i].ToString(),
+                                                                    subGroupId[i],
                                                                     deviceCommObjectId[i].ToString()));
 
                 MELMENEX.pp.Utilities.Utilities.WriteLine(String.Format("Info RCPImageCommunication_SetAssociation({0}): : subGroupId={1}; deviceCommObjectId={2}.",
                                                                     i,
-                                                                    subGroupId[i].ToString(),
+                                                                    subGroupId[i],
                                                                     deviceCommObjectId[i].ToString()));
             }
         }
@@ -779,7 +776,7 @@ namespace MELMENEX.RCPDeviceImage.RCPImageCommunication
         void IRCPImageCommunication.SetUpdateBlobFlag(int updateCode)
         {
             // Any non-zero code selects update mode.
-            bUpdateBlob = updateCode == 0 ? false : true;
+            bUpdateBlob = updateCode != 0;
         }
         #endregion
         #endregion IRCPImageCommunication Members

@@ -141,12 +141,12 @@ namespace MELMENEX.rcp.RCPData.RCPImage
 			MELMENEX.rcp.RCPImage.RCPImage plugIn = new MELMENEX.rcp.RCPImage.RCPImage();
 			SetImagCommData(
 				data.Manufacturer,
-				(data.AbsoluteImage) ? (int)(1) : (int)(0),
+				data.AbsoluteImage ? 1 : 0,
 				(short)(data.MinMaskVersion),
 				data.MinMaskRevision,
 				(short)(data.PhysAddress),
 				(short)(data.DomainAddress),
-				(data.RepeaterPresent) ? (int)(1) : (int)(0),
+				data.RepeaterPresent ? 1 : 0,
 				plugIn.GetDatabaseHeaderCode(ctxt));
 
 			if (data.InnerProject is SqlBinary && !((SqlBinary)data.InnerProject).IsNull)

@@ -237,7 +237,7 @@ namespace MELMENEX.Tests
         public void PlugInCreateImagePPPutsTheBlockIntoTheContext()
         {
             CreateImageContext ctxt = new CreateImageContext();
-            ctxt.MemResources[4] = new CreateImageContext.MemoryResource { BaseAddr = 0x4000, CompiledData = new byte[] { 1, 2, 3 } };
+            ctxt.MemResources[(int)CreateImageContext.MemoryResourceIndex.Part4] = new CreateImageContext.MemoryResource { BaseAddr = 0x4000, CompiledData = new byte[] { 1, 2, 3 } };
             CreateImageData data = new CreateImageData();
             data.PhysAddress = 0x1203;
             data.InnerProject = SqlBinary.Null;
@@ -257,8 +257,8 @@ namespace MELMENEX.Tests
                 0, 2, 0x09, 0x01, 0, 0x0A, 0x02, 0,
                 0, 2, 0, 0x09, 0x01, 0x01, 1, 0x0A, 0x02, 0x03,
                 0, 0, 0, 0, 0, 0, 0, 0 };
-            Assert.Equal(block, ctxt.MemResources[0].CompiledData);
-            Assert.Equal(new byte[] { 1, 2, 3 }, ctxt.MemResources[4].CompiledData);
+            Assert.Equal(block, ctxt.MemResources[(int)CreateImageContext.MemoryResourceIndex.Part0].CompiledData);
+            Assert.Equal(new byte[] { 1, 2, 3 }, ctxt.MemResources[(int)CreateImageContext.MemoryResourceIndex.Part4].CompiledData);
         }
     }
 }

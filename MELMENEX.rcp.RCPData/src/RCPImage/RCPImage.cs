@@ -120,12 +120,12 @@ namespace MELMENEX.rcp.RCPData.RCPImage
 			CreateImageContext ctxt = new CreateImageContext();
 			DeviceImage image = new DeviceImage();
 			image.LoadImage(null, ctxt, null, new MemoryStream(rawImage));
-			if (ctxt.MemResources[0] == null)
+			if (ctxt.MemResources[(int)CreateImageContext.MemoryResourceIndex.Part0] == null)
 			{
-				ctxt.MemResources[0] = new CreateImageContext.MemoryResource();
+				ctxt.MemResources[(int)CreateImageContext.MemoryResourceIndex.Part0] = new CreateImageContext.MemoryResource();
 			}
-			ctxt.MemResources[0].BaseAddr = 0;
-			ctxt.MemResources[0].CompiledData = DatabaseBlock();
+			ctxt.MemResources[(int)CreateImageContext.MemoryResourceIndex.Part0].BaseAddr = 0;
+			ctxt.MemResources[(int)CreateImageContext.MemoryResourceIndex.Part0].CompiledData = DatabaseBlock();
 
 			MemoryStream stream = new MemoryStream();
 			image.SaveImage(ctxt, null, stream);
